@@ -5,10 +5,6 @@ using System.Threading;
 
 namespace Ovorp.Network
 {
-    public delegate void PacketHandler(Packet APacket, IPEndPoint ARemoteIpEndPoint);
-
-    public delegate void SocketExceptionHandler(UdpThread ASender, IPEndPoint ARemoteIpEndPoint, SocketException AException);
-
     /// <summary>
     /// A UDP socket with a background thread that receives packets and hands them on.
     /// </summary>
@@ -16,15 +12,16 @@ namespace Ovorp.Network
     {
         public UdpClient Network;
 
-        private PacketHandler FPacketHandler;
-        private SocketExceptionHandler FExceptionHandler;
+        private Action<Packet, IPEndPoint> FPacketHandler;
+        private Action<UdpThread, IPEndPoint, SocketException> FExceptionHandler;
         private Thread FThread;
         private volatile bool FDisposed;
 
         /// <summary>
         /// Binds the port and starts receiving.
         /// </summary>
-        public UdpThread(int APort, PacketHandler APacketHandler, SocketExceptionHandler AExceptionHandler)
+        public UdpThread(int APort, Action<Packet, IPEndPoint> APacketHandler,
+            Action<UdpThread, IPEndPoint, SocketException> AExceptionHandler)
         {
             FPacketHandler = APacketHandler;
             FExceptionHandler = AExceptionHandler;
