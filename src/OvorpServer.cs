@@ -21,8 +21,8 @@ namespace OvorpServer
         public UdpThread FUdpThread;
 
         public int PortNumber = 1701;
-        private Queue ConnectionsToBeRemoved = new Queue();
-        private Queue ConnectionsToBeAdded = new Queue();
+        private Queue ConnectionsToBeRemoved = Queue.Synchronized(new Queue());
+        private Queue ConnectionsToBeAdded = Queue.Synchronized(new Queue());
 
         // Constructor:
         //   Initalizes a Server object.
@@ -51,26 +51,31 @@ namespace OvorpServer
             {
                 FUdpThread.Dispose();
             }
+            FPrimaryTimer.Dispose();
         }
 
         private void PrimaryTimer_Elapsed(object ASender, System.Timers.ElapsedEventArgs AArgs)
         {
-            if (FGame != null)
+            // A tick that runs late waits for the one before it to end.
+            lock (FPrimaryTimer)
             {
-                FGame.Think();
-                // GameTime % 1 is zero only when GameTime is a whole number, so updates go out on
-                // those ticks; for an integer GameTime that is every tick.
-                if (FGame.GameTime % 1 == 0)
+                if (FGame != null)
                 {
-                    byte[] UpdateBuffer;
-
-                    foreach (Connection connection in FGame.ConnectionList.Values)
+                    FGame.Think();
+                    // GameTime % 1 is zero only when GameTime is a whole number, so updates go out on
+                    // those ticks; for an integer GameTime that is every tick.
+                    if (FGame.GameTime % 1 == 0)
                     {
-                        UpdateBuffer = new UpdateToClient(connection).ToByteArray();
-                        FUdpThread.Network.Send(UpdateBuffer, UpdateBuffer.Length, connection.Address);
+                        byte[] UpdateBuffer;
+
+                        foreach (Connection connection in FGame.ConnectionList.Values)
+                        {
+                            UpdateBuffer = new UpdateToClient(connection).ToByteArray();
+                            FUdpThread.Network.Send(UpdateBuffer, UpdateBuffer.Length, connection.Address);
+                        }
                     }
+                    UpdateConnectionList();
                 }
-                UpdateConnectionList();
             }
         }
 
@@ -210,10 +215,14 @@ namespace OvorpServer
             while (ConnectionsToBeAdded.Count != 0)
             {
                 Connection c = (Connection)ConnectionsToBeAdded.Dequeue();
-                FGame.ConnectionList.Add(c.Address, c);
-                // The log assumes HandleConnectionRequest put at least one Player on the
-                // connection before answering Good.
-                Trace.WriteLine(String.Format("New Connection ({1}): {0}", c.Address, ((Player)c.Players[0]).LoginName));
+                // A resent request for an endpoint that is already listed keeps the connection.
+                if (!FGame.ConnectionList.Contains(c.Address))
+                {
+                    FGame.ConnectionList.Add(c.Address, c);
+                    // The log assumes HandleConnectionRequest put at least one Player on the
+                    // connection before answering Good.
+                    Trace.WriteLine(String.Format("New Connection ({1}): {0}", c.Address, ((Player)c.Players[0]).LoginName));
+                }
             }
             while (ConnectionsToBeRemoved.Count != 0)
             {
