@@ -248,7 +248,7 @@ namespace OvorpServer
             // The main thread only sleeps; all work happens on the timer and network threads.
             while (true)
             {
-                Thread.Sleep(-1);
+                Thread.Sleep(Timeout.Infinite);
             }
         }
 
