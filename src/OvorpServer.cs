@@ -163,7 +163,7 @@ namespace OvorpServer
         {
             switch (AException.ErrorCode)
             {
-                case 10054:
+                case (int)System.Net.Sockets.SocketError.ConnectionReset:
                     // Connection reset from the remote end; the endpoint is queued and removed on
                     // the next tick rather than here, for the same reason new connections are
                     // deferred.
